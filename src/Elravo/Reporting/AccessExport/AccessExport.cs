@@ -160,6 +160,7 @@ namespace Elravo.Reporting.AccessExport
     [Flags]
     enum AccessExportFlags : uint
     {
+        None = 0,
         ClassTypes = 0x1,
         TemplateTypes = 0x2,
         Prototypes = 0x4,

@@ -30,7 +30,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             mAutoTemplateId = 1;
             mFileFormat = ExportFormat.XML;
             mFileName = string.Empty;
-            mFilterFlags = (uint)AccessExportFlags.All;
+            mFilterFlags = (uint)AccessExportFlags.Everything;
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             mTemplateTypes.Clear();
             mFileFormat = ExportFormat.XML;
             mFileName = string.Empty;
-            mFilterFlags = (uint)AccessExportFlags.All;
+            mFilterFlags = (uint)AccessExportFlags.Everything;
         }
         
         #region Package
@@ -114,7 +114,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             RegisterClassTypes(aPackageNode);
             RegisterTemplateTypes(aPackageNode);
             StoreObjects(aPackageNode, aProgress, aLogFileName);
-            // An unknown Type value makes TryParse set the format to the enum's default, not XML.
+            // An unknown Type value makes TryParse set the format to the enum's default, which is XML.
             Enum.TryParse(aPackageNode.GetOptionalAttribute("Type", ExportFormat.XML.ToString()), out mFileFormat);
             mFileName = aPackageNode.GetOptionalAttribute("Filename", string.Empty);
         }

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Elravo.Api;
 using Elravo.ElravoObject;
 using Elravo.ModelFramework;
-using Elravo.Project;
 using Elravo.Reporting.AccessExport.Bundles;
 using Elravo.Reporting.Shared;
 using Elravo.Reporting.Shared.Resources;

@@ -1,0 +1,17 @@
+namespace Elravo.Export.Access
+{
+    /// <summary>
+    /// The output format a package's Type attribute names. XML comes first, so an unknown Type
+    /// falls back to it.
+    /// </summary>
+    public enum ExportFormat
+    {
+        XML,
+        /// <summary>Binary, little-endian.</summary>
+        Binary1,
+        /// <summary>Binary, big-endian.</summary>
+        Binary2,
+        /// <summary>Binary in the library's current byte order.</summary>
+        Binary3
+    }
+}
