@@ -52,13 +52,13 @@ namespace Elravo.Reporting.AccessExport
 
         /// <summary>
         /// Builds the native export config for the package the reader has just processed. Only
-        /// Binary3 selects the binary exporter and every other format selects XML. The byte order
-        /// is set in every case anyway.
+        /// XML selects the XML exporter; every binary format selects the binary exporter with its
+        /// byte order.
         /// </summary>
         private static AccessExportConfig GetExportConfig(AccessBundleReader aReader, QmlElementNode aPackage, IntPtr aRegionList, uint aNumGroups)
         {
             AccessExportConfig config = Repository.GetDefaultExportConfig(
-                aReader.CurrentFileFormat==ExportFormat.Binary3 ? AccessExportFormat.Binary : AccessExportFormat.XML);
+                aReader.CurrentFileFormat==ExportFormat.XML ? AccessExportFormat.XML : AccessExportFormat.Binary);
 
             switch(aReader.CurrentFileFormat)
             {

@@ -359,11 +359,13 @@ namespace Elravo.Reporting.AccessExport
         public object MarshalNativeToManaged(IntPtr aCString)
         {
             mNoCleaning = true;
-            // The native bytes are read as ANSI and turned back into bytes with code page 1252.
-            // This recovers the original UTF-8 bytes before decoding them. It relies on the round
-            // trip through code page 1252 being lossless for these bytes.
-            string encodedString = Marshal.PtrToStringAnsi(aCString);
-            byte[] encodedBytes = Encoding.GetEncoding(1252).GetBytes(encodedString);
+            // The native bytes up to the terminating NUL are copied as they are and decoded as
+            // UTF-8, whatever the platform's ANSI code page is.
+            int length = 0;
+            while (Marshal.ReadByte(aCString, length) != 0)
+                length++;
+            byte[] encodedBytes = new byte[length];
+            Marshal.Copy(aCString, encodedBytes, 0, length);
             return Encoding.UTF8.GetString(encodedBytes);
         }
 

@@ -738,7 +738,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             { ObjectType.Zone, AccessTypeLayout.DefaultZone },
             { ObjectType.Path, AccessTypeLayout.DefaultPath },
             { ObjectType.Spot, AccessTypeLayout.DefaultSpot },
-            { ObjectType.Connection, AccessTypeLayout.DefaultLink }     
+            { ObjectType.Link, AccessTypeLayout.DefaultLink }     
         };
 
         private void RegisterDefaultClassTypes()

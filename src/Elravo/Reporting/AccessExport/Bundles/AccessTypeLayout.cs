@@ -83,7 +83,9 @@ namespace Elravo.Reporting.AccessExport.Bundles
                             if (aObject.HasProperty(member.PropertyName))
                                 aWriter.Write((sbyte)(aObject[member.PropertyName]));
                             else
-                                aWriter.Write((sbyte)0);
+                                // A padding member, which names no property, writes all its
+                                // ArrayLength zero bytes.
+                                aWriter.Write(new byte[member.ArrayLength]);
                             break;
                         case AccessDataType.UnsignedWord:
                             if (aObject.HasProperty(member.PropertyName))

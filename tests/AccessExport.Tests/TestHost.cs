@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using Elravo.Api;
+using Elravo.Export.Access;
+using Elravo.ModelFramework;
+using Elravo.Reporting.AccessExport;
+using Elravo.Reporting.AccessExport.Bundles;
+using Elravo.Reporting.AccessExport.ViewModels;
+using Elravo.Utils;
+using Elravo.Utils.Manifests;
+using Elravo.Utils.Qml;
+using Xunit;
+
+// The repository library and the host stand-in hold process-wide state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AccessExport.Tests
+{
+    /// <summary>
+    /// Does the host's part for the tests: its texts, the test project, bundles and export runs.
+    /// </summary>
+    static class TestHost
+    {
+        public static readonly string BasePath = ApplicationManifest.Instance.BasePath;
+
+        static TestHost()
+        {
+            RootModel.Instance.TextRepository.Load(BasePath + "AccessExport.texts");
+            ModelRepository.Instance.Open(BasePath + "Data/project.xml");
+        }
+
+        public static ObjectProxy Proxy(ulong aId)
+        {
+            return new ObjectProxy(ModelRepository.Instance.GetModel(aId));
+        }
+
+        public static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "accessexport-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Writes a bundle file holding the given packages.
+        /// </summary>
+        public static string WriteBundle(string aPackages)
+        {
+            string file = Path.Combine(NewFolder(), "bundle.xml");
+            File.WriteAllText(file, "<Bundle>" + aPackages + "</Bundle>");
+            return file;
+        }
+
+        public static AccessBundleReader Reader(string aPackages)
+        {
+            return new AccessBundleReader(QmlDocument.CreateFromFile(WriteBundle(aPackages)).RootNode);
+        }
+
+        /// <summary>
+        /// Processes package P of the given packages into an emptied repository and exports all of
+        /// its regions as XML, read back.
+        /// </summary>
+        public static XElement Process(string aPackages, ProgressSegment aProgress = null, string aLogFile = null)
+        {
+            AccessBundleReader reader = Reader(aPackages);
+            Assert.True(Repository.Initialize());
+            try
+            {
+                reader.ProcessPackage(reader.GetPackageByName("P"), aProgress ?? new ProgressSegment(), aLogFile ?? Path.Combine(NewFolder(), "collisions.log"));
+                string file = Path.Combine(NewFolder(), "out.xml");
+                Repository.Export(file, Repository.GetDefaultExportConfig(AccessExportFormat.XML));
+                return XDocument.Load(file).Root;
+            }
+            finally
+            {
+                Repository.Shutdown();
+            }
+        }
+
+        /// <summary>
+        /// The settings view model as the host makes it, for the given package file, with no
+        /// packages ticked.
+        /// </summary>
+        public static AccessSettingsViewModel Settings(string aPackageFile, string aOutputFolder)
+        {
+            var settings = (AccessSettingsViewModel)new AccessExportHandle().CreateReportSettingsViewModel();
+            ((AccessSettingsModel)settings.Model).CheckedPackages.Clear();
+            settings.Filename = aOutputFolder;
+            settings.PackageFileName = aPackageFile;
+            return settings;
+        }
+
+        /// <summary>
+        /// Runs the export of the given settings as the host does.
+        /// </summary>
+        public static bool Export(AccessSettingsViewModel aSettings, ProgressSegment aProgress, QmlDocument aConfiguration = null)
+        {
+            var handle = new AccessExportHandle();
+            var worker = handle.CreateReporter(aSettings.Model).CreateReportWorker(null);
+            worker.Progress = aProgress;
+            worker.Configuration = aConfiguration;
+            return worker.Execute();
+        }
+    }
+}
