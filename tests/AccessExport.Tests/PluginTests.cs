@@ -1,5 +1,4 @@
 using System.IO;
-using Elravo.ModelFramework;
 using Elravo.Reporting.AccessExport;
 using Elravo.Reporting.Shared;
 using Elravo.Utils.Manifests;
@@ -16,7 +15,7 @@ namespace AccessExport.Tests
 
             Assert.Equal(ReportingManager.AccessExportId, info.Guid);
             Assert.Equal("AccessExport", info.Techname);
-            Assert.Equal("Access export", RootModel.Instance.TextRepository.LocalizeStringNoFormat(info.DisplayNameLid));
+            Assert.Equal("Access export", TestHost.Text(info.DisplayNameLid));
             Assert.Equal(1000, info.SortOrder);
             Assert.Equal("AccessExport", info.RequiredLicense);
         }

@@ -30,6 +30,11 @@ namespace AccessExport.Tests
             ModelRepository.Instance.Open(BasePath + "Data/project.xml");
         }
 
+        public static string Text(string aKey)
+        {
+            return RootModel.Instance.TextRepository.LocalizeStringNoFormat(aKey);
+        }
+
         public static ObjectProxy Proxy(ulong aId)
         {
             return new ObjectProxy(ModelRepository.Instance.GetModel(aId));
@@ -68,14 +73,22 @@ namespace AccessExport.Tests
             try
             {
                 reader.ProcessPackage(reader.GetPackageByName("P"), aProgress ?? new ProgressSegment(), aLogFile ?? Path.Combine(NewFolder(), "collisions.log"));
-                string file = Path.Combine(NewFolder(), "out.xml");
-                Repository.Export(file, Repository.GetDefaultExportConfig(AccessExportFormat.XML));
-                return XDocument.Load(file).Root;
+                return ExportRepository();
             }
             finally
             {
                 Repository.Shutdown();
             }
+        }
+
+        /// <summary>
+        /// Exports every region of the repository as XML, read back.
+        /// </summary>
+        public static XElement ExportRepository()
+        {
+            string file = Path.Combine(NewFolder(), "out.xml");
+            Repository.Export(file, Repository.GetDefaultExportConfig(AccessExportFormat.XML));
+            return XDocument.Load(file).Root;
         }
 
         /// <summary>
@@ -101,6 +114,23 @@ namespace AccessExport.Tests
             worker.Progress = aProgress;
             worker.Configuration = aConfiguration;
             return worker.Execute();
+        }
+    }
+
+    /// <summary>
+    /// Tests that work on the test project and a repository started for each test.
+    /// </summary>
+    public abstract class RepositoryTests : IDisposable
+    {
+        protected RepositoryTests()
+        {
+            Assert.NotNull(TestHost.BasePath);
+            Assert.True(Repository.Initialize());
+        }
+
+        public void Dispose()
+        {
+            Repository.Shutdown();
         }
     }
 }
