@@ -107,16 +107,16 @@ namespace Elravo.Models.Assets.Tools
 {
     public static class AssetManager
     {
-        private static readonly Dictionary<string, Tuple<string, FileCategory.Names?>> sFileTypes = new Dictionary<string, Tuple<string, FileCategory.Names?>>
+        private static readonly Dictionary<string, (string MimeType, FileCategory.Names? Category)> sFileTypes = new Dictionary<string, (string, FileCategory.Names?)>
         {
-            { ".png", Tuple.Create("image/png", (FileCategory.Names?)FileCategory.Names.Image) },
-            { ".jpg", Tuple.Create("image/jpeg", (FileCategory.Names?)FileCategory.Names.Image) },
-            { ".jpeg", Tuple.Create("image/jpeg", (FileCategory.Names?)FileCategory.Names.Image) },
-            { ".mp4", Tuple.Create("video/mp4", (FileCategory.Names?)FileCategory.Names.Video) },
-            { ".wav", Tuple.Create("audio/wav", (FileCategory.Names?)FileCategory.Names.Audio) },
-            { ".ogg", Tuple.Create("audio/ogg", (FileCategory.Names?)FileCategory.Names.Audio) },
-            { ".txt", Tuple.Create("text/plain", (FileCategory.Names?)FileCategory.Names.Document) },
-            { ".pdf", Tuple.Create("application/pdf", (FileCategory.Names?)FileCategory.Names.Document) },
+            { ".png", ("image/png", FileCategory.Names.Image) },
+            { ".jpg", ("image/jpeg", FileCategory.Names.Image) },
+            { ".jpeg", ("image/jpeg", FileCategory.Names.Image) },
+            { ".mp4", ("video/mp4", FileCategory.Names.Video) },
+            { ".wav", ("audio/wav", FileCategory.Names.Audio) },
+            { ".ogg", ("audio/ogg", FileCategory.Names.Audio) },
+            { ".txt", ("text/plain", FileCategory.Names.Document) },
+            { ".pdf", ("application/pdf", FileCategory.Names.Document) },
         };
 
         public static string GetFullFilePath(Assets.Asset aAsset)
@@ -124,16 +124,16 @@ namespace Elravo.Models.Assets.Tools
             return System.IO.Path.Combine(ModelRepository.Instance.ProjectFolder, aAsset.Filename);
         }
 
-        private static Tuple<string, FileCategory.Names?> GetFileType(Assets.Asset aAsset)
+        private static (string MimeType, FileCategory.Names? Category) GetFileType(Assets.Asset aAsset)
         {
-            Tuple<string, FileCategory.Names?> fileType;
+            (string, FileCategory.Names?) fileType;
             return sFileTypes.TryGetValue(System.IO.Path.GetExtension(aAsset.Filename).ToLowerInvariant(), out fileType)
-                ? fileType : Tuple.Create("application/octet-stream", (FileCategory.Names?)null);
+                ? fileType : ("application/octet-stream", null);
         }
 
         public static string GetMimeType(Assets.Asset aAsset)
         {
-            return GetFileType(aAsset).Item1;
+            return GetFileType(aAsset).MimeType;
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Elravo.Models.Assets.Tools
         /// </summary>
         public static FileCategory GetCategory(Assets.Asset aAsset)
         {
-            FileCategory.Names? category = GetFileType(aAsset).Item2;
+            FileCategory.Names? category = GetFileType(aAsset).Category;
             return category.HasValue ? new FileCategory(category.Value) : null;
         }
     }
@@ -247,7 +247,7 @@ namespace Elravo.Models.General.ModelCustomization
     public class ReferenceStripTraitValueModelDependencyCollection
     {
         public ulong Id { get; set; }
-        public CustodianObservableModelDependencyList ModelDependencies { get; } = new CustodianObservableModelDependencyList();
+        public CustodianObservableModelDependencyList ModelDependencies { get; set; }
     }
 }
 

@@ -140,12 +140,7 @@ namespace Elravo.ModelFramework
                 else if (kind is ReferenceSlotTraitValue)
                     value = ParseValue(typeof(ModelDependency), text);
                 else if (kind is ReferenceStripTraitValue)
-                {
-                    var strip = new ReferenceStripTraitValueModelDependencyCollection { Id = mNextId++ };
-                    foreach (ModelDependency dependency in (CustodianObservableModelDependencyList)ParseValue(typeof(CustodianObservableModelDependencyList), text))
-                        strip.ModelDependencies.Add(dependency);
-                    value = strip;
-                }
+                    value = new ReferenceStripTraitValueModelDependencyCollection { Id = mNextId++, ModelDependencies = (CustodianObservableModelDependencyList)ParseValue(typeof(CustodianObservableModelDependencyList), text) };
                 else
                     value = text;
                 aTrait.MetaData[attribute.Name.LocalName] = value;

@@ -96,10 +96,7 @@ namespace Elravo.Reporting.Shared.ViewModels
 
         protected ReportSettingsViewModel(ReportPluginInfo aInfo)
         {
-            Info = aInfo;
         }
-
-        public ReportPluginInfo Info { get; private set; }
 
         public IReportSettingsModel Model { get; set; }
 

@@ -1,43 +1,12 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Xml.Linq;
-using Elravo.Reporting.AccessExport;
 using Elravo.Reporting.AccessExport.Bundles;
-using Elravo.Utils;
 using Xunit;
 
 namespace AccessExport.Tests
 {
     public class AccessBundleReaderTests
     {
-        /// <summary>
-        /// Processes package P into an emptied repository and exports region 0 alone, as the
-        /// plug-in does.
-        /// </summary>
-        static XElement ProcessRegionZero(AccessBundleReader aReader)
-        {
-            Assert.True(Repository.Initialize());
-            IntPtr regions = Marshal.AllocHGlobal(2);
-            try
-            {
-                aReader.ProcessPackage(aReader.GetPackageByName("P"), new ProgressSegment(), Path.Combine(TestHost.NewFolder(), "collisions.log"));
-                Marshal.WriteInt16(regions, 0);
-                AccessExportConfig config = Repository.GetDefaultExportConfig(AccessExportFormat.XML);
-                config.NumRegions = 1;
-                config.pRegions = regions;
-                string file = Path.Combine(TestHost.NewFolder(), "out.xml");
-                Repository.Export(file, config);
-                return XDocument.Load(file).Root;
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(regions);
-                Repository.Shutdown();
-            }
-        }
-
         static XElement Type(XElement aRoot, string aSection, string aId)
         {
             return aRoot.Element(aSection).Elements().SingleOrDefault(c => (string)c.Attribute("Id") == aId);
@@ -61,7 +30,7 @@ namespace AccessExport.Tests
         {
             AccessBundleReader reader = TestHost.Reader("<Package Name='P'>" + aFilters + "</Package>");
 
-            ProcessRegionZero(reader);
+            TestHost.Process(reader, true);
 
             Assert.Equal(aExpected, reader.ExportFilterFlags);
         }
@@ -76,7 +45,7 @@ namespace AccessExport.Tests
             string packages = "<Package Name='T'><Types><Class Type='Hub' Id='10'/></Types></Package><Package Name='P'><Types>" + aUsing + "</Types></Package>";
 
             Assert.NotNull(Type(TestHost.Process(packages), "ClassTypes", aClassId));
-            Assert.Equal(aInRegionZero, Type(ProcessRegionZero(TestHost.Reader(packages)), "ClassTypes", aClassId) != null);
+            Assert.Equal(aInRegionZero, Type(TestHost.Process(TestHost.Reader(packages), true), "ClassTypes", aClassId) != null);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Xml.Linq;
 using Elravo.Api;
 using Elravo.Export.Access;
@@ -62,32 +63,46 @@ namespace AccessExport.Tests
             return new AccessBundleReader(QmlDocument.CreateFromFile(WriteBundle(aPackages)).RootNode);
         }
 
-        /// <summary>
-        /// Processes package P of the given packages into an emptied repository and exports all of
-        /// its regions as XML, read back.
-        /// </summary>
-        public static XElement Process(string aPackages, ProgressSegment aProgress = null, string aLogFile = null)
+        public static XElement Process(string aPackages)
         {
-            AccessBundleReader reader = Reader(aPackages);
+            return Process(Reader(aPackages), false);
+        }
+
+        /// <summary>
+        /// Processes package P into an emptied repository and exports it as XML, read back: all of
+        /// its regions, or region 0 alone as the plug-in does.
+        /// </summary>
+        public static XElement Process(AccessBundleReader aReader, bool aRegionZeroOnly)
+        {
             Assert.True(Repository.Initialize());
+            IntPtr regions = Marshal.AllocHGlobal(2);
             try
             {
-                reader.ProcessPackage(reader.GetPackageByName("P"), aProgress ?? new ProgressSegment(), aLogFile ?? Path.Combine(NewFolder(), "collisions.log"));
-                return ExportRepository();
+                aReader.ProcessPackage(aReader.GetPackageByName("P"), new ProgressSegment(), Path.Combine(NewFolder(), "collisions.log"));
+                Marshal.WriteInt16(regions, 0);
+                return ExportRepository(aRegionZeroOnly ? regions : IntPtr.Zero);
             }
             finally
             {
+                Marshal.FreeHGlobal(regions);
                 Repository.Shutdown();
             }
         }
 
         /// <summary>
-        /// Exports every region of the repository as XML, read back.
+        /// Exports the repository as XML, read back: every region, or the one region listed at
+        /// aRegion.
         /// </summary>
-        public static XElement ExportRepository()
+        public static XElement ExportRepository(IntPtr aRegion = default(IntPtr))
         {
+            AccessExportConfig config = Repository.GetDefaultExportConfig(AccessExportFormat.XML);
+            if (aRegion != IntPtr.Zero)
+            {
+                config.NumRegions = 1;
+                config.pRegions = aRegion;
+            }
             string file = Path.Combine(NewFolder(), "out.xml");
-            Repository.Export(file, Repository.GetDefaultExportConfig(AccessExportFormat.XML));
+            Repository.Export(file, config);
             return XDocument.Load(file).Root;
         }
 
