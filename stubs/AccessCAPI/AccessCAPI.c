@@ -7,8 +7,9 @@
  * under their ids (a taken id keeps its first item), each in the region open when it was
  * created (ArtBeginRegionWithId; region 0 otherwise). Member sizes: Byte, UnsignedByte 1;
  * Word, UnsignedWord 2; QWord, UnsignedQWord, Double 8; Reference, ListReference 5 (u32 id +
- * presence byte); other types 4; times the array size. A derived type's record starts with
- * its base's members. Records come in little-endian, as BinaryWriter writes them.
+ * presence byte); other types 4; times the array size. A derived type's record holds its
+ * own members only; its base id stays in its entry. Records come in little-endian, as
+ * BinaryWriter writes them.
  *
  * ArtExport writes what lies in the listed regions (NumRegions 0: all) in the sections that
  * Flags select, in this order: class types (0x1), template types (0x2), prototypes (0x4),
@@ -313,15 +314,9 @@ static void add_member(Type *t, const char *name, int type, uint32_t count, int 
 static Type *new_type(const Table *table, uint16_t base)
 {
     Type *t = calloc(1, sizeof *t);
-    const Type *b = base == NO_TYPE ? NULL : lookup(table, base);
     t->base = base;
-    if (base != NO_TYPE && !b)
+    if (base != NO_TYPE && !lookup(table, base))
         fprintf(stderr, "AccessCAPI: unknown base type 0x%04X\n", base);
-    for (uint32_t i = 0; b && i < b->nfeatures; i++)
-        add_feature(t, b->features[i]);
-    for (uint32_t i = 0; b && i < b->nmembers; i++)
-        add_member(t, b->members[i].name, b->members[i].type, b->members[i].count,
-                   b->members[i].feature);
     return t;
 }
 

@@ -359,7 +359,7 @@ namespace Elravo.Api
             return mModel.GetType().GetProperty(aName) != null;
         }
 
-        public object this[string aName]
+        public dynamic this[string aName]
         {
             get { return mModel.GetType().GetProperty(aName).GetValue(mModel); }
         }

@@ -74,14 +74,35 @@ namespace AccessExport.Tests
             Assert.Equal("0x0020", (string)Type(root, "ClassTypes", "0x0021").Attribute("Base"));
         }
 
+        static string[] Values(XElement aPrototype)
+        {
+            return aPrototype.Element("Class").Elements().Select(m => m.Value).ToArray();
+        }
+
+        [Fact]
+        public void WritesADerivedClassRecordAsItsOwnMembers()
+        {
+            XElement root = TestHost.Process("<Package Name='P'><Types>" +
+                "<Class Type='Entity' Id='auto' Name='Person'><Member Id='Name'/></Class>" +
+                "<Class Type='Entity' Id='auto' Name='Hero' DerivedFromId='Person'><Member Id='Text' As='Deeds'/><Member Id='TechnicalName'/></Class>" +
+                "</Types><Objects><Group Query='Entity'><Class Type='Entity' Uses='Hero'/></Group></Objects></Package>");
+
+            XElement hero = Type(root, "ClassTypes", "0x" + ExportDataHelper.GetHash16("Hero").ToString("X4"));
+            Assert.Equal("Deeds:TextId:1 TechnicalName:TextId:1", Members(hero));
+            Assert.Equal("8", (string)hero.Attribute("Size"));
+            Assert.Equal(new[] { "Keeps the light.", "Keeper" },
+                Values(Prototype(root, "0x00000100")).Select(id => root.Element("Texts").Elements().Single(t => (string)t.Attribute("Id") == id).Value));
+        }
+
         [Fact]
         public void LaysOutPaddingsAndDeducedTypes()
         {
             XElement root = TestHost.Process("<Package Name='P'><Types><Class Type='Location' Id='1' Name='L'>" +
                 "<Member Id='BackgroundWidth' As='Width' TypeDeduction='UnsignedWord'/><Padding Bytes='3'/><Member Id='BackgroundHeight'/>" +
-                "</Class></Types></Package>");
+                "</Class></Types><Objects><Group Query='Location'><Class Type='Location' Uses='L'/></Group></Objects></Package>");
 
             Assert.Equal("Width:UnsignedWord:1 padding:Byte:3 BackgroundHeight:DWord:1", Members(Type(root, "ClassTypes", "0x0001")));
+            Assert.Equal(new[] { "640", "000000", "480" }, Values(Prototype(root, "0x00000400")));
         }
 
         [Fact]
