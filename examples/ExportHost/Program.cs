@@ -64,23 +64,46 @@ namespace ExportHost
             }
             else
             {
-                // Set as the settings view binds them: by property name.
-                settings.GetType().GetProperty("PackageFileName").SetValue(settings, args[1]);
+                // Set as the settings view binds them: by property name, the output folder first,
+                // since reading the package file enables the export only for an existing folder.
+                if (args[2] == "--browse")
+                    ((System.Windows.Input.ICommand)settings.GetType().GetProperty("ChooseOutputCommand").GetValue(settings)).Execute(null);
+                else
+                    settings.Filename = args[2];
+                try
+                {
+                    settings.GetType().GetProperty("PackageFileName").SetValue(settings, args[1]);
+                }
+                catch (TargetInvocationException)
+                {
+                    // The settings view model has shown why; the host's view binding absorbs it.
+                    return 1;
+                }
                 foreach (object entry in (IEnumerable)settings.GetType().GetProperty("PackageEntries").GetValue(settings))
                 {
                     if (args.Skip(3).Contains((string)entry.GetType().GetProperty("Name").GetValue(entry)))
                         entry.GetType().GetProperty("IsChecked").SetValue(entry, true);
                 }
-                if (args[2] == "--browse")
-                    ((System.Windows.Input.ICommand)settings.GetType().GetProperty("ChooseOutputCommand").GetValue(settings)).Execute(null);
-                else
-                    settings.Filename = args[2];
+                if (!settings.IsEnabled)
+                {
+                    Console.Error.WriteLine("The export is not enabled: choose an existing output folder.");
+                    return 1;
+                }
             }
 
             IReportWorker worker = handle.CreateReporter(settings.Model).CreateReportWorker(new List<BusinessModel>());
             worker.Configuration = configuration;
             worker.Progress = new ProgressSegment();
-            bool done = worker.Execute();
+            bool done;
+            try
+            {
+                done = worker.Execute();
+            }
+            catch (Exception) when (configuration != null)
+            {
+                // Batch mode: Execute has reported the error and then thrown it.
+                done = false;
+            }
             handle.Deinitialize();
             Console.WriteLine(done ? "Export done." : "Export failed.");
             return done ? 0 : 1;

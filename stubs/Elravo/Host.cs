@@ -161,6 +161,14 @@ namespace Elravo.ModelFramework.Localization
             return mTexts.TryGetValue(aKey, out text) ? text : aKey;
         }
 
+        /// <summary>
+        /// A text by its key, as the host's views bind them.
+        /// </summary>
+        public string this[string aKey]
+        {
+            get { return LocalizeStringNoFormat(aKey); }
+        }
+
         public string LocalizeString(string aKey, params object[] aParams)
         {
             return string.Format(LocalizeStringNoFormat(aKey), aParams);
