@@ -70,15 +70,12 @@ namespace ExportHost
                     ((System.Windows.Input.ICommand)settings.GetType().GetProperty("ChooseOutputCommand").GetValue(settings)).Execute(null);
                 else
                     settings.Filename = args[2];
-                try
-                {
-                    settings.GetType().GetProperty("PackageFileName").SetValue(settings, args[1]);
-                }
-                catch (TargetInvocationException)
-                {
-                    // The settings view model has shown why; the host's view binding absorbs it.
+                PropertyInfo packageFileName = settings.GetType().GetProperty("PackageFileName");
+                packageFileName.SetValue(settings, args[1]);
+                // A package file that can't be read is cleared, and the settings view model has
+                // shown why.
+                if (string.IsNullOrEmpty((string)packageFileName.GetValue(settings)))
                     return 1;
-                }
                 foreach (object entry in (IEnumerable)settings.GetType().GetProperty("PackageEntries").GetValue(settings))
                 {
                     if (args.Skip(3).Contains((string)entry.GetType().GetProperty("Name").GetValue(entry)))

@@ -720,13 +720,13 @@ void ArtShutdown(void)
     leave();
 }
 
-int ArtInitialize(short version, unsigned char flags)
+bool ArtInitialize(short version, unsigned char flags)
 {
     (void)flags;
     if (version != VERSION)
-        return 0;
+        return false;
     ArtShutdown();
-    return 1;
+    return true;
 }
 
 void ArtClearRepository(void)

@@ -110,7 +110,7 @@ namespace AccessExport.Tests
         {
             XElement root = TestHost.Process("<Package Name='P'><Types>" +
                 "<Template Type='Character' Id='auto'><Member Id='Stats.Health' As='HP'/><Member Id='Stats.Speed' TypeDeduction='Double'/></Template>" +
-                "<Template Type='Character' Id='auto' Name='All' AllFields='true'><Member Id='Stats.Title' As='Label'/></Template>" +
+                "<Template Type='Character' Id='auto' Name='All' AllFields='true'>All traits<Padding Bytes='2'/><Member Id='Stats.Title' As='Label'/></Template>" +
                 "</Types></Package>");
 
             XElement listed = Type(root, "TemplateTypes", "0x0001");

@@ -106,6 +106,17 @@ namespace AccessExport.Tests
         }
 
         [Fact]
+        public void WritesAnEllipseZoneAsItsCentreAndRadius()
+        {
+            uint id = BitConverter.ToUInt32(Write(Layout("Zone", "Points"), 0x420), 0);
+
+            // Zone 0x420 at 100,100 has its centre at 0,0 and its rim at 20,10.
+            string blob = TestHost.ExportRepository().Element("Blobs").Elements().Single(b => (string)b.Attribute("Id") == "0x" + id.ToString("X8")).Value;
+            byte[] bytes = Enumerable.Range(0, blob.Length / 2).Select(i => Convert.ToByte(blob.Substring(2 * i, 2), 16)).ToArray();
+            Assert.Equal(new[] { 100f, 100f, (float)Math.Sqrt(500) }, Enumerable.Range(0, 3).Select(i => BitConverter.ToSingle(bytes, 4 * i)));
+        }
+
+        [Fact]
         public void WritesTextsAndReferenceListsAsIds()
         {
             byte[] record = Write(Layout("Entity", "Text", "Name", "Attachments"), 0x100);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -73,11 +74,16 @@ namespace AccessExport.Tests
         [InlineData(3e9, "DWord", "FFFFFF7F")]
         [InlineData(-3e9, "DWord", "00000080")]
         [InlineData(5e9, "UnsignedDWord", "FFFFFFFF")]
-        public void ClampsANumberToItsWidth(double aValue, string aType, string aBytes)
+        [InlineData(-5, "UnsignedByte", "00")]
+        [InlineData(-5, "UnsignedWord", "0000")]
+        [InlineData(-5, "UnsignedDWord", "00000000")]
+        [InlineData(-5, "UnsignedQWord", "0000000000000000")]
+        [InlineData(null, "DWord", "00000000")]
+        public void ClampsANumberToItsWidth(object aValue, string aType, string aBytes)
         {
             var stream = new MemoryStream();
 
-            ExportDataHelper.WriteData(Number(aValue), (AccessDataType)Enum.Parse(typeof(AccessDataType), aType), new BinaryWriter(stream));
+            ExportDataHelper.WriteData(aValue == null ? null : Number(Convert.ToDouble(aValue)), (AccessDataType)Enum.Parse(typeof(AccessDataType), aType), new BinaryWriter(stream));
 
             Assert.Equal(aBytes, BitConverter.ToString(stream.ToArray()).Replace("-", ""));
         }
@@ -126,11 +132,11 @@ namespace AccessExport.Tests
 
             XElement outer = Item(root, "Lists", id);
             Assert.All(outer.Elements(), r => Assert.Equal("3", (string)r.Attribute("Flag")));
-            var chains = outer.Elements().Select(r => Item(root, "Lists", Convert.ToUInt32(r.Value, 16)).Elements().Select(c => Convert.ToUInt32(c.Value, 16)));
+            Func<XElement, IEnumerable<IEnumerable<uint>>> chains = list => list.Elements().Select(r => Item(root, "Lists", Convert.ToUInt32(r.Value, 16)).Elements().Select(c => Convert.ToUInt32(c.Value, 16)));
             uint c250 = Hash("592"), c251 = Hash("593"), c252 = Hash("594");
             // Pin 0x211 ("second") is the first output pin, so its connection 0x252 leads; 0x250
             // reaches the dual pin 0x222, so its chain goes on through 0x251.
-            Assert.Equal(new[] { new[] { c252 }, new[] { c250 }, new[] { c250, c251 } }, chains);
+            Assert.Equal(new[] { new[] { c252 }, new[] { c250 }, new[] { c250, c251 } }, chains(outer));
 
             // Connection 0x250 leaves the output pin "first" for the dual pin "pass".
             XElement part = Item(root, "Prototypes", c250);
@@ -147,6 +153,11 @@ namespace AccessExport.Tests
             Assert.Equal("0x00000230", Member(part, "Target"));
 
             Assert.Equal(uint.MaxValue, ExportConnectionHelper.ExportConnectionsForModel((ConnectableModel)ModelRepository.Instance.GetModel(0x230)));
+
+            // Connection 0x264 leads from the dual pin back into it, a loop that ends each chain.
+            id = ExportConnectionHelper.ExportConnectionsForModel((ConnectableModel)ModelRepository.Instance.GetModel(0x260));
+            root = TestHost.ExportRepository();
+            Assert.Equal(new[] { new[] { Hash("611") }, new[] { Hash("611"), Hash("612") }, new[] { Hash("612") } }, chains(Item(root, "Lists", id)));
         }
     }
 }

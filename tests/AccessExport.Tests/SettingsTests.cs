@@ -34,22 +34,29 @@ namespace AccessExport.Tests
         [Fact]
         public void ReportsAndClearsAnUnreadablePackageFile()
         {
-            var settings = TestHost.Settings(TestHost.WriteBundle(Packages), TestHost.NewFolder());
+            string bundle = TestHost.WriteBundle(Packages);
+            TestHost.Settings(bundle, TestHost.NewFolder());
+            File.Delete(bundle);
             var shown = new StringWriter();
             TextWriter error = Console.Error;
             Console.SetError(shown);
             try
             {
-                Assert.ThrowsAny<Exception>(() => settings.PackageFileName = Path.Combine(TestHost.NewFolder(), "missing.xml"));
+                // The saved package file is gone when the settings view opens again.
+                var settings = (Elravo.Reporting.AccessExport.ViewModels.AccessSettingsViewModel)new AccessExportHandle().CreateReportSettingsViewModel();
+                Assert.Equal(string.Empty, settings.PackageFileName);
+
+                settings.PackageFileName = Path.Combine(TestHost.NewFolder(), "missing.xml");
+                Assert.Equal(string.Empty, settings.PackageFileName);
+                Assert.Empty(settings.PackageEntries);
             }
             finally
             {
                 Console.SetError(error);
             }
 
+            Assert.Contains("bundle.xml", shown.ToString());
             Assert.Contains("missing.xml", shown.ToString());
-            Assert.Equal(string.Empty, settings.PackageFileName);
-            Assert.Empty(settings.PackageEntries);
         }
     }
 }

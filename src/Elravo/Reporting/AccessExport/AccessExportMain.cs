@@ -32,8 +32,8 @@ namespace Elravo.Reporting.AccessExport
 
         private readonly AccessSettingsModel mSettingsModel;
         /// <summary>
-        /// Set from another thread by Cancel. It is checked before each package and in the progress
-        /// poll, so a cancel takes effect at the next check and not inside a native call.
+        /// Set from another thread by Cancel. It is checked before each package, so a cancel takes
+        /// effect once the running export is done and not inside a native call.
         /// </summary>
         bool mCancelRequested = false;
 
@@ -73,10 +73,11 @@ namespace Elravo.Reporting.AccessExport
                     break;
             }
 
-            // If the BlockSize attribute is not a valid UInt32, TryParse writes 0 into
-            // BlockSizeByte. The library default is not kept in that case.
+            // If the BlockSize attribute is not a valid UInt32, the library default is kept.
             string blockString = aPackage.GetOptionalAttribute("BlockSize", config.BlockSizeByte.ToString());
-            UInt32.TryParse(blockString, out config.BlockSizeByte);
+            UInt32 blockSize;
+            if (UInt32.TryParse(blockString, out blockSize))
+                config.BlockSizeByte = blockSize;
 
             config.pRegions = aRegionList;
 
@@ -174,9 +175,9 @@ namespace Elravo.Reporting.AccessExport
 
                         double lastProgress = 0.0;
                         // The native export runs on its own. This loop polls it without sleeping
-                        // until it reports done or a cancel comes in. After a cancel the native
-                        // export may still be running when Shutdown is called.
-                        while (!Repository.GetExportDone() && !mCancelRequested)
+                        // until it reports done, also after a cancel, so Shutdown is never called
+                        // while it runs.
+                        while (!Repository.GetExportDone())
                         {
                             double progress = Repository.GetExportProgress();
                             // Progress is only reported when the fraction changes, so the busy

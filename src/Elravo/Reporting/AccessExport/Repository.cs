@@ -53,6 +53,7 @@ namespace Elravo.Reporting.AccessExport
         /// fixes the version and flags. It returns false when the library rejects the version.
         /// </summary>
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ArtInitialize")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool Initialize(short a_Version, byte a_Flags);
 
 

@@ -498,7 +498,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     // Explicit Member nodes only change the tag or type of traits that exist in
                     // the template. Traits without a node are exported under their own property
                     // name.
-                    QmlElementNode lMemberNode = aTemplateNode.Nodes.Cast<QmlElementNode>().FirstOrDefault(memberDesc => memberDesc.GetType() == typeof(QmlElementNode) && GetRequiredAttribute(memberDesc, "Id") == lProperty);
+                    QmlElementNode lMemberNode = aTemplateNode.Nodes.OfType<QmlElementNode>().FirstOrDefault(memberDesc => memberDesc.TagName == "Member" && GetRequiredAttribute(memberDesc, "Id") == lProperty);
                     if (lMemberNode != null)
                     {
                         RegisterTrait(aLayout, lProperty, lMemberNode);

@@ -55,14 +55,17 @@ namespace Elravo.Reporting.AccessExport.Bundles
         /// </summary>
         public void WriteModel(ObjectProxy aObject, BinaryWriter aWriter)
         {
+            var type = ModelTypeRegistry.GetInternalType(InternalTypeName);
             foreach (var member in mLayout)
             {
                 PredefinedProperty predefProp;
                 // Predefined properties are checked by name before the declared type is
                 // considered. AddClassMember gave such members the AccessType of their predefined
-                // entry, so the custom export function writes the matching width. Any member whose
-                // name is a key of sPredefinedProperties takes this path here.
-                if (sPredefinedProperties.TryGetValue(member.PropertyName, out predefProp))
+                // entry, so the custom export function writes the matching width. Only a member
+                // whose name is a key of sPredefinedProperties and whose type meets its
+                // TypeConstraint, as in AddClassMember, takes this path here.
+                if (sPredefinedProperties.TryGetValue(member.PropertyName, out predefProp)
+                    && (type == predefProp.TypeConstraint || type.IsSubclassOf(predefProp.TypeConstraint)))
                 {
                     predefProp.ExportFunc(aObject, aWriter);
                 }
@@ -73,9 +76,10 @@ namespace Elravo.Reporting.AccessExport.Bundles
                         case AccessDataType.UnsignedByte:
                             // An absent property still writes a zero of the same width, so every
                             // record of this type keeps the same size and the following fields
-                            // stay aligned.
+                            // stay aligned. A Bool property, which AddClassMember types as
+                            // UnsignedByte, is written as 1 or 0.
                             if (aObject.HasProperty(member.PropertyName))
-                                aWriter.Write((byte)(aObject[member.PropertyName]));
+                                aWriter.Write(aObject[member.PropertyName] is bool ? Convert.ToByte(aObject[member.PropertyName]) : (byte)(aObject[member.PropertyName]));
                             else
                                 aWriter.Write((byte)0);
                             break;
@@ -499,7 +503,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 {
                     WorldPoint pointLeftUp = zone.Vertices[0];
                     WorldPoint pointRightDown = zone.Vertices[1];
-                    double r = Math.Pow((pointRightDown.X - pointLeftUp.X), 2) * (Math.Pow((pointRightDown.Y - pointLeftUp.Y), 2));
+                    double r = Math.Pow((pointRightDown.X - pointLeftUp.X), 2) + (Math.Pow((pointRightDown.Y - pointLeftUp.Y), 2));
                     Point center = new Point(pointLeftUp.X + zoneWorldPosition.X, pointLeftUp.Y + zoneWorldPosition.Y);
 
                     foreach (HierarchicalModel child in parentLocation.Children)
@@ -507,7 +511,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                         if (child is DiagramItem)
                         {
                             Point childWorldPosition = DiagramItemHelper.GetPosition((DiagramItem)child);
-                            double relativeDistance = Math.Pow((childWorldPosition.X - center.X), 2) * (Math.Pow((childWorldPosition.Y - center.Y), 2));
+                            double relativeDistance = Math.Pow((childWorldPosition.X - center.X), 2) + (Math.Pow((childWorldPosition.Y - center.Y), 2));
 
                             if (relativeDistance <= r)
                             {
@@ -518,14 +522,17 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 }
                 else if (zone.Vertices.Count > 0)
                 {
-                    // The polygon is built from line segments through each offset vertex.
-                    // FillContains then tests each sibling's world position against it.
+                    // The polygon starts at the first offset vertex and is built from line
+                    // segments through each offset vertex. FillContains then tests each sibling's
+                    // world position against it.
                     PathGeometry pathGeo = new PathGeometry();
                     pathGeo.Figures.Add(new PathFigure());
                     foreach (WorldPoint vertex in zone.Vertices)
                     {
                         LineSegment lineSegment = new LineSegment();
                         lineSegment.Point = new System.Windows.Point(vertex.X + zoneWorldPosition.X, vertex.Y + zoneWorldPosition.Y);
+                        if (pathGeo.Figures[0].Segments.Count == 0)
+                            pathGeo.Figures[0].StartPoint = lineSegment.Point;
                         pathGeo.Figures[0].Segments.Add(lineSegment);
                     }
 
@@ -700,9 +707,11 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 Location parentLocation = (Location)refObj.Parent;
 
                 // The path must have at least one vertex. The first zone in the Location's child
-                // order whose polygon contains the start point is chosen.
+                // order whose polygon contains the start point is chosen. Vertices are relative,
+                // so both are offset by their item's position.
                 WorldPoint startPoint = refObj.Vertices[0];
-                Point connectPointInWordSpace = new Point(startPoint.X, startPoint.Y);
+                Point pathPosition = DiagramItemHelper.GetPosition(refObj);
+                Point connectPointInWordSpace = new Point(startPoint.X + pathPosition.X, startPoint.Y + pathPosition.Y);
 
                 foreach (HierarchicalModel hModel in parentLocation.Children)
                 {
@@ -710,10 +719,13 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     {
                         Zone zone = hModel as Zone;
                         PathFigure pathFigure = new PathFigure();
+                        Point zonePosition = DiagramItemHelper.GetPosition(zone);
                         foreach (WorldPoint wPoint in zone.Vertices)
                         {
                             LineSegment line = new LineSegment();
-                            line.Point = new Point(wPoint.X, wPoint.Y);
+                            line.Point = new Point(wPoint.X + zonePosition.X, wPoint.Y + zonePosition.Y);
+                            if (pathFigure.Segments.Count == 0)
+                                pathFigure.StartPoint = line.Point;
                             pathFigure.Segments.Add(line);
                         }
                         PathGeometry pathGeometry = new PathGeometry();
@@ -744,7 +756,8 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 // The target zone is chosen like the start zone, but tested against the path's
                 // last vertex.
                 WorldPoint endPoint = refObj.Vertices[refObj.Vertices.Count-1];
-                Point connectPointInWordSpace = new Point(endPoint.X, endPoint.Y);
+                Point pathPosition = DiagramItemHelper.GetPosition(refObj);
+                Point connectPointInWordSpace = new Point(endPoint.X + pathPosition.X, endPoint.Y + pathPosition.Y);
                 
                 foreach (HierarchicalModel hModel in parentLocation.Children)
                 {
@@ -752,10 +765,13 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     {
                         Zone zone = hModel as Zone;
                         PathFigure pathFigure = new PathFigure();
+                        Point zonePosition = DiagramItemHelper.GetPosition(zone);
                         foreach (WorldPoint wPoint in zone.Vertices)
                         {
                             LineSegment line = new LineSegment();
-                            line.Point = new Point(wPoint.X, wPoint.Y);
+                            line.Point = new Point(wPoint.X + zonePosition.X, wPoint.Y + zonePosition.Y);
+                            if (pathFigure.Segments.Count == 0)
+                                pathFigure.StartPoint = line.Point;
                             pathFigure.Segments.Add(line);
                         }
                         PathGeometry pathGeometry = new PathGeometry();
@@ -791,7 +807,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 {
                     WorldPoint pointLeftUp = refObj.Vertices[0];               
                     WorldPoint pointRightDown = refObj.Vertices[1];            
-                    double r = Math.Pow((pointRightDown.X - pointLeftUp.X),2) * (Math.Pow((pointRightDown.Y - pointLeftUp.Y), 2)) ;
+                    double r = Math.Pow((pointRightDown.X - pointLeftUp.X),2) + (Math.Pow((pointRightDown.Y - pointLeftUp.Y), 2)) ;
                     // An ellipse blob holds 3 floats: x and y of the first vertex offset by the
                     // zone position, then the square root of r. That is 12 bytes.
                     using (var stream = new MemoryStream(3 * sizeof(float)))

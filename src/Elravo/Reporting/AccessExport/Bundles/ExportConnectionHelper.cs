@@ -100,12 +100,14 @@ namespace Elravo.Reporting.AccessExport.Bundles
         /// </summary>
         private static void GatherConnection(Connection aConnection, List<List<Connection>> aAllConnections, List<Connection> aStack)
         {
+            // A connection already on the path closes a loop, so the walk ends there.
+            if (aStack.Contains(aConnection))
+                return;
+
             aStack.Add(aConnection);
 
             aAllConnections.Add(new List<Connection>(aStack));
 
-            // A cycle in the graph makes this recurse without end, since visited connections are
-            // not tracked.
             List<Connection> connections = ConnectionHelper.GetConnections(aConnection.TargetPin.Model, ConnectionHelper.Directions.Output);
             if (connections.Count > 0)
             {

@@ -127,7 +127,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
             // Enumerations are exported as the numeric value of the selected entry, 0 when no
             // entry resolves.
-            if (aTrait.IsEnumeration())
+            if (aTrait != null && aTrait.IsEnumeration())
             {
                 EnumTraitValueEntry entry = TraitManager.Instance.GetEnumValueEntry(aTrait);
                 data = (entry != null) ? entry.Value : 0;
@@ -145,10 +145,10 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     break;
                 
                 case AccessDataType.UnsignedByte:
-                    // Only the upper bound is clamped here; Convert.ToByte throws
-                    // OverflowException for negative values.
                     if (Convert.ToInt64(data) > 255L)
                         aWriter.Write((byte)255);
+                    else if (Convert.ToInt64(data) < 0L)
+                        aWriter.Write((byte)0);
                     else
                         aWriter.Write(Convert.ToByte(data));
                     break;
@@ -163,10 +163,10 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     break;
                 
                 case AccessDataType.UnsignedWord:
-                    // As with UnsignedByte, a negative value makes Convert throw instead of being
-                    // clamped.
                     if (Convert.ToInt64(data) > 65535L)
                         aWriter.Write((UInt16)65535);
+                    else if (Convert.ToInt64(data) < 0L)
+                        aWriter.Write((UInt16)0);
                     else
                         aWriter.Write(Convert.ToUInt16(data));
                     break;
@@ -183,6 +183,8 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 case AccessDataType.UnsignedDWord:
                     if (Convert.ToInt64(data) > UInt32.MaxValue)
                         aWriter.Write(UInt32.MaxValue);
+                    else if (Convert.ToInt64(data) < 0L)
+                        aWriter.Write(0U);
                     else
                         aWriter.Write(Convert.ToUInt32(data));
                     break;
@@ -191,7 +193,10 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     aWriter.Write(Convert.ToInt64(data));
                     break;
                 case AccessDataType.UnsignedQWord:
-                    aWriter.Write(Convert.ToUInt64(data));
+                    if (Convert.ToDouble(data) < 0.0)
+                        aWriter.Write(0UL);
+                    else
+                        aWriter.Write(Convert.ToUInt64(data));
                     break;
                 case AccessDataType.Float:
                     aWriter.Write(Convert.ToSingle(data));

@@ -142,9 +142,6 @@ namespace Elravo.Reporting.AccessExport.ViewModels
 				MessageBox.Show(e.Message);
 				// remove the package file from the settings, since it didn't work
 				Settings.PackageFileName = string.Empty;
-				// The exception is rethrown after the message, so callers such as the constructor
-				// and the setter also fail.
-				throw;
 			}
 		}
 
