@@ -65,9 +65,9 @@ namespace AccessExport.Tests
 
         [Theory]
         [InlineData("XML", "<?xml")]
-        [InlineData("Binary1", "ACCS\x11\x00")]
-        [InlineData("Binary2", "ACCS\x00\x11")]
-        [InlineData("Binary3", "ACCS\x11\x00")]
+        [InlineData("BinaryLE", "ACCS\x11\x00")]
+        [InlineData("BinaryBE", "ACCS\x00\x11")]
+        [InlineData("Binary", "ACCS\x11\x00")]
         public void WritesTheFormatAndByteOrderThatThePackageNames(string aType, string aStart)
         {
             string output = Export("<Package Name='P' Filename='out' BlockSize='32' Type='" + aType + "'><Filters><Export>Strings</Export></Filters>" + Entities + "</Package>");
@@ -78,8 +78,8 @@ namespace AccessExport.Tests
             {
                 // Header: magic, version, bundle, flags (Strings), block size, then the texts
                 // section at the next block.
-                Assert.Equal(0x10, aType == "Binary2" ? file[11] : file[8]);
-                Assert.Equal(32, aType == "Binary2" ? file[15] : file[12]);
+                Assert.Equal(0x10, aType == "BinaryBE" ? file[11] : file[8]);
+                Assert.Equal(32, aType == "BinaryBE" ? file[15] : file[12]);
                 Assert.Equal(0, file.Length % 32);
                 Assert.Contains("Keeper", Encoding.UTF8.GetString(file));
             }

@@ -8,7 +8,7 @@ namespace AccessExport.Tests
 {
     public class SettingsTests
     {
-        const string Packages = "<Package Name='A' Filename='a.xml'/><Package Name='Types'/><Package Name='B' Filename='b.bin' Type='Binary1'/>";
+        const string Packages = "<Package Name='A' Filename='a.xml'/><Package Name='Types'/><Package Name='B' Filename='b.bin' Type='BinaryLE'/>";
 
         [Fact]
         public void ListsTheExportablePackagesAndKeepsTheirTicks()

@@ -8,10 +8,10 @@ namespace Elravo.Export.Access
     {
         XML,
         /// <summary>Binary, little-endian.</summary>
-        Binary1,
+        BinaryLE,
         /// <summary>Binary, big-endian.</summary>
-        Binary2,
+        BinaryBE,
         /// <summary>Binary in the library's current byte order.</summary>
-        Binary3
+        Binary
     }
 }

@@ -62,10 +62,10 @@ namespace Elravo.Reporting.AccessExport
 
             switch(aReader.CurrentFileFormat)
             {
-                case ExportFormat.Binary2:
+                case ExportFormat.BinaryBE:
                     config.BinEncoding = AccessBinaryEncoding.BigEndian;
                     break;
-                case ExportFormat.Binary1:
+                case ExportFormat.BinaryLE:
                     config.BinEncoding = AccessBinaryEncoding.LittleEndian;
                     break;
                 default:
