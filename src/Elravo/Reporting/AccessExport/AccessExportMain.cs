@@ -82,9 +82,9 @@ namespace Elravo.Reporting.AccessExport
             config.pRegions = aRegionList;
 
             config.NumRegions = aNumGroups;
-            // Bit 31 is always set on top of the reader's filter flags. The shifted value is ORed
-            // in as an unsigned int.
-            config.Flags = aReader.ExportFilterFlags | (UInt32)1 << 31;
+            // NonBlocking is always set on top of the reader's filter flags; Execute polls the
+            // export until it is done.
+            config.Flags = aReader.ExportFilterFlags | (uint)AccessExportFlags.NonBlocking;
 
             return config;
         }

@@ -437,10 +437,10 @@ namespace Elravo.Reporting.AccessExport.Bundles
         }
 
         /// <summary>
-        /// 0xFFFF as aDeriveFrom is the default used when no base type is given. Members are
+        /// InvalidTypeId as aDeriveFrom is the default used when no base type is given. Members are
         /// registered in layout order with their array lengths.
         /// </summary>
-        public void RegisterAsClass(ushort aDeriveFrom = 0xFFFF)
+        public void RegisterAsClass(ushort aDeriveFrom = Repository.InvalidTypeId)
         {
             Repository.BeginClassType(aDeriveFrom);
             foreach (var member in mLayout)
@@ -448,7 +448,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             Repository.EndClassType(mExportTypeName, AccessTypeId);
         }
 
-        public void RegisterAsTemplate(ushort aDeriveFrom = 0xFFFF)
+        public void RegisterAsTemplate(ushort aDeriveFrom = Repository.InvalidTypeId)
         {
             Repository.BeginTemplateType(aDeriveFrom);
             var Features = new List<string>();
@@ -624,7 +624,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     // the jump id plus "_Connection". The jump record stores only that prototype
                     // id and a presence byte.
                     prototypeId = ExportDataHelper.GenerateUnqiuePrototypeId(aObject.Id.ToString() + "_Connection");
-                    Repository.CreatePrototype(prototypeId, 0xFFC0, 65535);
+                    Repository.CreatePrototype(prototypeId, Repository.ConnectionPartClassId, Repository.InvalidTypeId);
 
                     using (var stream = new MemoryStream())
                     using (var writer = new BinaryWriter(stream))
@@ -872,14 +872,13 @@ namespace Elravo.Reporting.AccessExport.Bundles
         }
 
         /// <summary>
-        /// The asset type defaults to 4. Only the image, video, audio and document categories
+        /// The asset type defaults to Misc. Only the image, video, audio and document categories
         /// change it.
         /// </summary>
         private static void ExportAssetTypeProperty(ObjectProxy aObject, BinaryWriter aWriter)
         {
-            //0 - img, 1-video, 2-audio, 3-documnet, 4-Other
             var refObj = ApiHelper.UnwrapModel(aObject) as Asset;
-            byte assetType = (byte)4;
+            byte assetType = (byte)AccessAssetType.Misc;
             if (refObj != null)
             {
                 var category = AssetManager.GetCategory(refObj);
@@ -889,16 +888,16 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     switch (category.Category)
                     {
                         case FileCategory.Names.Image:
-                            assetType = (byte)0;
+                            assetType = (byte)AccessAssetType.Image;
                             break;
                         case FileCategory.Names.Video:
-                            assetType = (byte)1;
+                            assetType = (byte)AccessAssetType.Video;
                             break;
                         case FileCategory.Names.Audio:
-                            assetType = (byte)2;
+                            assetType = (byte)AccessAssetType.Audio;
                             break;
                         case FileCategory.Names.Document:
-                            assetType = (byte)3;
+                            assetType = (byte)AccessAssetType.Document;
                             break;
                     }
                 }
@@ -942,7 +941,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultFlowFragment()
         {
             string typeName = ObjectType.FlowFragment.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFF1);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.FlowFragmentClassId);
             layout.AddClassMember("Connections");
             layout.AddClassMember("Parent");
             layout.AddClassMember("Children");
@@ -957,7 +956,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultDialog()
         {
             string typeName = ObjectType.Dialog.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFD1);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.DialogClassId);
             layout.AddClassMember("Connections");
             layout.AddClassMember("Parent");
             layout.AddClassMember("Children");
@@ -974,7 +973,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultDialogFragment()
         {
             string typeName = ObjectType.DialogFragment.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFDF);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.DialogFragmentClassId);
             layout.AddClassMember("Connections");
             layout.AddClassMember("Parent");
             layout.AddClassMember("Actor");
@@ -988,7 +987,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultEntity()
         {
             string typeName = ObjectType.Entity.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFEE);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.EntityClassId);
             layout.AddClassMember("Attachments");
             layout.AddClassMember("Image");
             layout.AddClassMember("Name");
@@ -1000,7 +999,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultHub()
         {
             string typeName = ObjectType.Hub.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF0F);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.HubClassId);
             layout.AddClassMember("Connections");
             layout.AddClassMember("Parent");
             layout.AddClassMember("Name");
@@ -1012,7 +1011,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultJump()
         {
             string typeName = ObjectType.Jump.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFF0);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.JumpClassId);
             layout.AddClassMember("Parent");
             layout.AddClassMember("Connection");
             layout.AddClassMember("Name");
@@ -1024,7 +1023,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultAsset()
         {
             string typeName = ObjectType.Asset.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFFA5);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.AssetClassId);
             layout.AddClassMember("Name");
             layout.AddClassMember("TechnicalName");
             layout.AddClassMember("Description");
@@ -1037,7 +1036,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultLocation()
         {
             string typeName = ObjectType.Location.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF10);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.LocationClassId);
             layout.AddClassMember("ScaleX");
             layout.AddClassMember("ScaleY");
             layout.AddClassMember("Image");
@@ -1051,7 +1050,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultZone()
         {
             string typeName = ObjectType.Zone.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF70);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.ZoneClassId);
             layout.AddClassMember("Image");
             layout.AddClassMember("Name");
             layout.AddClassMember("TechnicalName");
@@ -1065,7 +1064,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultPath()
         {
             string typeName = ObjectType.Path.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF9A);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.PathClassId);
             layout.AddClassMember("StartZone");
             layout.AddClassMember("TargetZone");
             layout.AddClassMember("Image");
@@ -1079,7 +1078,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultSpot()
         {
             string typeName = ObjectType.Spot.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF59);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.SpotClassId);
             layout.AddClassMember("Image");
             layout.AddClassMember("Name");
             layout.AddClassMember("TechnicalName");
@@ -1090,7 +1089,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public static AccessTypeLayout DefaultLink()
         {
             string typeName = ObjectType.Link.ToString();
-            var layout = new AccessTypeLayout(typeName, typeName, 0xFF11);
+            var layout = new AccessTypeLayout(typeName, typeName, Repository.LinkClassId);
             layout.AddClassMember("Target", "Target");
             layout.AddClassMember("Name");
             layout.AddClassMember("TechnicalName");

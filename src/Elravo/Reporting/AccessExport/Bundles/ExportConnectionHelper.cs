@@ -27,7 +27,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             // A connection that is already registered is reused without writing its data again.
             if (Repository.IsPrototypeRegistered(hash) == false)
             {
-                Repository.CreatePrototype(hash, 65472, 65535);
+                Repository.CreatePrototype(hash, Repository.ConnectionPartClassId, Repository.InvalidTypeId);
 
                 using (MemoryStream theStream = new MemoryStream())
                 {

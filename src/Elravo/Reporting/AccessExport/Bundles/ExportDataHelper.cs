@@ -99,8 +99,8 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
         /// <summary>
         /// Unlike the other generators, a hash that is already registered by a connection prototype
-        /// (class id 65472) is kept. The same connection can then be reused when several chains
-        /// share it.
+        /// (class id ConnectionPartClassId) is kept. The same connection can then be reused when
+        /// several chains share it.
         /// </summary>
         public static UInt32 GenerateUnqiueConnectionId(string aIdentifier)
         {
@@ -108,7 +108,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             UInt32 ticker = 0;
             // Only a prototype of another class forces a rehash; ExportConnectionPart creates
             // connections with this same class id.
-            while ((Repository.IsPrototypeRegistered(hash) && Repository.GetPrototype(hash).ClassId != 65472))
+            while ((Repository.IsPrototypeRegistered(hash) && Repository.GetPrototype(hash).ClassId != Repository.ConnectionPartClassId))
             {
                 hash = HashUtils.GetStringHash(aIdentifier + ticker);
                 ticker++;
