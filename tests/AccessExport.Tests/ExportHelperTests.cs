@@ -102,11 +102,11 @@ namespace AccessExport.Tests
 
             assertProbes(ExportDataHelper.GenerateBlobId, id => Repository.CreateBlob(id, new byte[1]));
             assertProbes(ExportDataHelper.GenerateListId, id => Repository.CreateListPrototype(id, new byte[0], 0));
-            assertProbes(ExportDataHelper.GenerateUnqiuePrototypeId, id => Repository.CreatePrototype(id, Repository.HubClassId, Repository.InvalidTypeId));
+            assertProbes(ExportDataHelper.GenerateUniquePrototypeId, id => Repository.CreatePrototype(id, Repository.HubClassId, Repository.InvalidTypeId));
 
             Repository.CreatePrototype(Hash("c"), Repository.ConnectionPartClassId, Repository.InvalidTypeId);
-            Assert.Equal(Hash("c"), ExportDataHelper.GenerateUnqiueConnectionId("c"));
-            Assert.Equal(Hash("a1"), ExportDataHelper.GenerateUnqiueConnectionId("a"));
+            Assert.Equal(Hash("c"), ExportDataHelper.GenerateUniqueConnectionId("c"));
+            Assert.Equal(Hash("a1"), ExportDataHelper.GenerateUniqueConnectionId("a"));
         }
 
         [Fact]

@@ -125,23 +125,23 @@ namespace Elravo.Reporting.AccessExport
                 AccessBundleReader reader = new AccessBundleReader(rootNode);
 
                 QmlNodeList packages = reader.ListExportablePackages();
-                List<QmlElementNode> pseudoPackages;
+                List<QmlElementNode> selectedPackages;
                 // An empty checked set means every exportable package is exported. Otherwise only
                 // packages whose Name attribute is in the set are exported.
                 if (mSettingsModel.CheckedPackages.Count > 0)
                 {
-                    pseudoPackages = packages.Where(pkg => mSettingsModel.CheckedPackages.Contains(pkg.Attributes["Name"])).ToList();
+                    selectedPackages = packages.Where(pkg => mSettingsModel.CheckedPackages.Contains(pkg.Attributes["Name"])).ToList();
                 }
                 else
                 {
-                    pseudoPackages = packages;
+                    selectedPackages = packages;
                 }
  
                 // Each package has a range of 100 progress units. The first half is reached after
                 // processing and the second half follows the native export progress. With 3
                 // packages the maximum is 300 and the first package moves through 50, then up to
                 // 100.
-                Progress.SetMaxProgress(pseudoPackages.Count * 100);
+                Progress.SetMaxProgress(selectedPackages.Count * 100);
                 double totalProgress = 50.0;
 
                 // A two-byte buffer holding a single region id of 0. It is passed to every export
@@ -151,7 +151,7 @@ namespace Elravo.Reporting.AccessExport
 
                 try
                 {
-                    foreach (QmlElementNode package in pseudoPackages)
+                    foreach (QmlElementNode package in selectedPackages)
                     {
                         if (mCancelRequested)
                         {

@@ -117,7 +117,7 @@ namespace Elravo.Reporting.AccessExport
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ArtIsTemplateRegistered")]
         [return: MarshalAs(UnmanagedType.I1)]
-        public static extern bool IsTemplateRegistered(ushort classId);
+        public static extern bool IsTemplateRegistered(ushort templateId);
 
 
         [DllImport(DLLName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "ArtGetTemplateSizeByte")]

@@ -600,7 +600,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             }
         }
 
-        private static void StoreObjectProxy(ObjectProxy aProxy, BaseModel aResolvedModel, uint aObjectId, Dictionary<ObjectType, AccessTypeLayout> aClassMap, Dictionary<string, AccessTypeLayout> aTempalteMap)
+        private static void StoreObjectProxy(ObjectProxy aProxy, BaseModel aResolvedModel, uint aObjectId, Dictionary<ObjectType, AccessTypeLayout> aClassMap, Dictionary<string, AccessTypeLayout> aTemplateMap)
         {
             // Every handled object type is guaranteed an entry here, because StoreObjects calls
             // this only for types in the class map.
@@ -610,9 +610,9 @@ namespace Elravo.Reporting.AccessExport.Bundles
             {
                 ICustomizableModel lCustomizableModel = (ICustomizableModel)aResolvedModel;
                 ModelTemplate lTemplateModel = lCustomizableModel.FeatureStorage.OriginTemplate.Model;
-                if (lTemplateModel != null && aTempalteMap.ContainsKey(lTemplateModel.TechnicalName))
+                if (lTemplateModel != null && aTemplateMap.ContainsKey(lTemplateModel.TechnicalName))
                 {
-                    lTemplateLayout = aTempalteMap[lTemplateModel.TechnicalName];
+                    lTemplateLayout = aTemplateMap[lTemplateModel.TechnicalName];
                 }
             }
 
@@ -725,7 +725,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             }
         }
 
-        private static readonly Dictionary<ObjectType, Func<AccessTypeLayout>> sDefaultClassTypeMapings = new Dictionary<ObjectType, Func<AccessTypeLayout>>
+        private static readonly Dictionary<ObjectType, Func<AccessTypeLayout>> sDefaultClassTypeMappings = new Dictionary<ObjectType, Func<AccessTypeLayout>>
         {
             { ObjectType.FlowFragment, AccessTypeLayout.DefaultFlowFragment },
             { ObjectType.Dialog, AccessTypeLayout.DefaultDialog },
@@ -743,7 +743,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
         private void RegisterDefaultClassTypes()
         {
-            foreach (KeyValuePair<ObjectType, Func<AccessTypeLayout>> lClassMap in sDefaultClassTypeMapings)
+            foreach (KeyValuePair<ObjectType, Func<AccessTypeLayout>> lClassMap in sDefaultClassTypeMappings)
             {
                 string lClassType = lClassMap.Key.ToString();
                 if (!mClassTypes.ContainsKey(lClassType))
@@ -768,7 +768,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
         private void FillUpDefaultTypes(ref Dictionary<ObjectType, AccessTypeLayout> aMap)
         {
-            foreach (KeyValuePair<ObjectType, Func<AccessTypeLayout>> lClassMap in sDefaultClassTypeMapings)
+            foreach (KeyValuePair<ObjectType, Func<AccessTypeLayout>> lClassMap in sDefaultClassTypeMappings)
             {
                 if (!aMap.ContainsKey(lClassMap.Key))
                 {

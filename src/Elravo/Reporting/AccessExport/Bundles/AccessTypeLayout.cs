@@ -131,13 +131,13 @@ namespace Elravo.Reporting.AccessExport.Bundles
                             if (aObject.HasProperty(member.PropertyName))
                                 aWriter.Write((float)(aObject[member.PropertyName]));
                             else
-                                aWriter.Write((float)0.0f);
+                                aWriter.Write(0.0f);
                             break;
                         case AccessDataType.Double:
                             if (aObject.HasProperty(member.PropertyName))
                                 aWriter.Write((double)(aObject[member.PropertyName]));
                             else
-                                aWriter.Write((Double)0.0);
+                                aWriter.Write(0.0);
                             break;
 
                         case AccessDataType.TextId:
@@ -201,8 +201,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                                     }
                                     else if (list is IList<HierarchicalModel>)
                                     {
-                                        var tempDepList = (IList<HierarchicalModel>)list;
-                                        refArrayId = ExportDataHelper.ExportReferenceList(tempDepList, mExportTypeName + "_" + member.PropertyName);
+                                        refArrayId = ExportDataHelper.ExportReferenceList((IList<HierarchicalModel>)list, mExportTypeName + "_" + member.PropertyName);
                                     }
                                 }
                        
@@ -230,12 +229,12 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public void WriteModelTemplate(ObjectProxy aObject, BinaryWriter aWriter)
         {
             ICustomizableModel model = (ICustomizableModel)ApiHelper.UnwrapModel(aObject);
-            foreach (var meber in mLayout)
+            foreach (var member in mLayout)
             {
                 // The split is limited to 2 parts, so only the first dot separates the feature
                 // name. For example, "Stats.Health.Max" gives feature "Stats" and trait
                 // "Health.Max".
-                string[] traitParts = meber.PropertyName.Split(".".ToCharArray(), 2);
+                string[] traitParts = member.PropertyName.Split(".".ToCharArray(), 2);
                 string featureName = traitParts[0];
                 string traitName = traitParts[1];
 
@@ -243,7 +242,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 // AddTemplateMember checked against the FeatureBlueprint.
                 FeatureOverride feature = model.FeatureStorage.Features.Find(f => featureName.Equals(TraitManager.Instance.GetHomeFeature(f).TechnicalName));
                 TraitOverride trait = feature.Traits.Find(t => traitName.Equals(t.TechnicalName));
-                ExportDataHelper.WriteData(trait, meber.AccessType, aWriter);
+                ExportDataHelper.WriteData(trait, member.AccessType, aWriter);
             }
 
         }
@@ -451,16 +450,16 @@ namespace Elravo.Reporting.AccessExport.Bundles
         public void RegisterAsTemplate(ushort aDeriveFrom = Repository.InvalidTypeId)
         {
             Repository.BeginTemplateType(aDeriveFrom);
-            var Features = new List<string>();
+            var features = new List<string>();
             foreach (var member in mLayout)
             {
                 string[] traitParts = member.PropertyName.Split(".".ToCharArray(), 2);
                 // Each feature is announced once, just before the first member that belongs to it.
                 // Features appear in the order their first member appears in the layout.
-                if (!Features.Contains(traitParts[0]))
+                if (!features.Contains(traitParts[0]))
                 {
                     Repository.AddTemplateFeature(traitParts[0]);
-                    Features.Add(traitParts[0]);
+                    features.Add(traitParts[0]);
                 }
 
                 Repository.AddTemplateMember(member.ExportName, member.AccessType, member.ArrayLength);
@@ -492,7 +491,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             {
                 Zone zone = (Zone)ApiHelper.UnwrapModel(aObject);
                 Point zoneWorldPosition = DiagramItemHelper.GetPosition(zone);
-                List<HierarchicalModel> childrenZones = new List<HierarchicalModel>();
+                List<HierarchicalModel> zoneChildren = new List<HierarchicalModel>();
           
                 // The cast requires a zone's parent to be a Location. Any other parent throws
                 // InvalidCastException here.
@@ -515,7 +514,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
                             if (relativeDistance <= r)
                             {
-                                childrenZones.Add(child);
+                                zoneChildren.Add(child);
                             }
                         }
                     }
@@ -543,7 +542,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                             Point childWorldPosition = DiagramItemHelper.GetPosition((DiagramItem)child);
                             if (pathGeo.FillContains(childWorldPosition))
                             {
-                                childrenZones.Add(child);
+                                zoneChildren.Add(child);
                             }
                         }
                     }
@@ -551,8 +550,8 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
                 // If no sibling is inside the zone, no array is exported and the field is written
                 // as absent.
-                if(childrenZones.Count > 0)
-                    childrenArray = ExportDataHelper.ExportReferenceList(childrenZones, zone.Id + "_Children");
+                if(zoneChildren.Count > 0)
+                    childrenArray = ExportDataHelper.ExportReferenceList(zoneChildren, zone.Id + "_Children");
             }
             else if (refObj != null && refObj.Children.Count > 0)
             { 
@@ -623,7 +622,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     // The jump's connection is written as a separate prototype whose id comes from
                     // the jump id plus "_Connection". The jump record stores only that prototype
                     // id and a presence byte.
-                    prototypeId = ExportDataHelper.GenerateUnqiuePrototypeId(aObject.Id.ToString() + "_Connection");
+                    prototypeId = ExportDataHelper.GenerateUniquePrototypeId(aObject.Id.ToString() + "_Connection");
                     Repository.CreatePrototype(prototypeId, Repository.ConnectionPartClassId, Repository.InvalidTypeId);
 
                     using (var stream = new MemoryStream())
@@ -711,7 +710,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 // so both are offset by their item's position.
                 WorldPoint startPoint = refObj.Vertices[0];
                 Point pathPosition = DiagramItemHelper.GetPosition(refObj);
-                Point connectPointInWordSpace = new Point(startPoint.X + pathPosition.X, startPoint.Y + pathPosition.Y);
+                Point connectPointInWorldSpace = new Point(startPoint.X + pathPosition.X, startPoint.Y + pathPosition.Y);
 
                 foreach (HierarchicalModel hModel in parentLocation.Children)
                 {
@@ -730,7 +729,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                         }
                         PathGeometry pathGeometry = new PathGeometry();
                         pathGeometry.Figures.Add(pathFigure);
-                        if (pathGeometry.FillContains(connectPointInWordSpace))
+                        if (pathGeometry.FillContains(connectPointInWorldSpace))
                         {
                             startZone = ExportDataHelper.GetModelId(zone);
                             break;
@@ -757,7 +756,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                 // last vertex.
                 WorldPoint endPoint = refObj.Vertices[refObj.Vertices.Count-1];
                 Point pathPosition = DiagramItemHelper.GetPosition(refObj);
-                Point connectPointInWordSpace = new Point(endPoint.X + pathPosition.X, endPoint.Y + pathPosition.Y);
+                Point connectPointInWorldSpace = new Point(endPoint.X + pathPosition.X, endPoint.Y + pathPosition.Y);
                 
                 foreach (HierarchicalModel hModel in parentLocation.Children)
                 {
@@ -776,7 +775,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                         }
                         PathGeometry pathGeometry = new PathGeometry();
                         pathGeometry.Figures.Add(pathFigure);
-                        if (pathGeometry.FillContains(connectPointInWordSpace))
+                        if (pathGeometry.FillContains(connectPointInWorldSpace))
                         {
                             targetZone = ExportDataHelper.GetModelId(zone);
                             break;
@@ -802,7 +801,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             if (aObject.ObjectType == ObjectType.Zone)
             {
                 var refObj = ApiHelper.UnwrapModel(aObject) as Zone;
-                Point worldPoint = DiagramItemHelper.GetPosition(refObj);
+                Point zonePosition = DiagramItemHelper.GetPosition(refObj);
                 if (refObj.ShapeType == ShapeType.Ellipse)          
                 {
                     WorldPoint pointLeftUp = refObj.Vertices[0];               
@@ -813,8 +812,8 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     using (var stream = new MemoryStream(3 * sizeof(float)))
                     using (var writer = new BinaryWriter(stream))
                     {
-                        writer.Write((float)(worldPoint.X + pointLeftUp.X));
-                        writer.Write((float)(worldPoint.Y + pointLeftUp.Y));
+                        writer.Write((float)(zonePosition.X + pointLeftUp.X));
+                        writer.Write((float)(zonePosition.Y + pointLeftUp.Y));
                         writer.Write((float)(Math.Sqrt(r)));
                         blobId = ExportDataHelper.GenerateBlobId(refObj.Id + "_Vertices");
                         Repository.CreateBlob(blobId, stream.GetBuffer());
@@ -829,7 +828,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
                     {
                         foreach (WorldPoint wPoint in refObj.Vertices)
                         {
-                            Point position = new Point(wPoint.X + worldPoint.X, wPoint.Y + worldPoint.Y);
+                            Point position = new Point(wPoint.X + zonePosition.X, wPoint.Y + zonePosition.Y);
                             writer.Write((float)(position.X));
                             writer.Write((float)(position.Y));
 

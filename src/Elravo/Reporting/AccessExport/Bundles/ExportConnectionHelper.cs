@@ -21,7 +21,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         /// </summary>
         private static uint ExportConnectionPart(Connection aConnection)
         {
-            uint hash = ExportDataHelper.GenerateUnqiueConnectionId(aConnection.Id.ToString());
+            uint hash = ExportDataHelper.GenerateUniqueConnectionId(aConnection.Id.ToString());
             Pin sourcePin = aConnection.SourcePin.Model;
             Pin targetPin = aConnection.TargetPin.Model;
             // A connection that is already registered is reused without writing its data again.
@@ -137,29 +137,29 @@ namespace Elravo.Reporting.AccessExport.Bundles
 
             using (MemoryStream theConnectionsStream = new MemoryStream())
             {
-                uint connectionLists = 0;
+                uint connectionListCount = 0;
                 using (BinaryWriter theBinaryWriter = new BinaryWriter(theConnectionsStream))
                 {
                     List<List<Connection>> treeList = new List<List<Connection>>();
-                    foreach (Connection aConnection in sortedConnections)
+                    foreach (Connection connection in sortedConnections)
                     {
-                        List<Connection> allConnections = new List<Connection>();
-                        GatherConnection(aConnection, treeList, allConnections);
+                        List<Connection> stack = new List<Connection>();
+                        GatherConnection(connection, treeList, stack);
                     }
 
                     foreach (var connectionList in treeList)
                     {
                         // Chain list names are model id plus a running index, so they are numbered
                         // in the order the chains were gathered.
-                        theBinaryWriter.Write(ExportConnectionList(connectionList, aModel.Id + "_" + connectionLists));
+                        theBinaryWriter.Write(ExportConnectionList(connectionList, aModel.Id + "_" + connectionListCount));
                         // Entries in the outer list use flag 3 rather than the 1 used for single
                         // references.
                         theBinaryWriter.Write((byte)3);
-                        connectionLists++;
+                        connectionListCount++;
                     }
                 }
 
-               Repository.CreateListPrototype(connectionsList, theConnectionsStream.ToArray(), connectionLists);
+               Repository.CreateListPrototype(connectionsList, theConnectionsStream.ToArray(), connectionListCount);
             }
 
             return connectionsList;

@@ -84,7 +84,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         /// <summary>
         /// Same probing scheme as GenerateBlobId, but checked against the prototype ids.
         /// </summary>
-        public static UInt32 GenerateUnqiuePrototypeId(string aIdentifier)
+        public static UInt32 GenerateUniquePrototypeId(string aIdentifier)
         {
             UInt32 hash = HashUtils.GetStringHash(aIdentifier);
             UInt32 ticker = 0;
@@ -102,7 +102,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
         /// (class id ConnectionPartClassId) is kept. The same connection can then be reused when
         /// several chains share it.
         /// </summary>
-        public static UInt32 GenerateUnqiueConnectionId(string aIdentifier)
+        public static UInt32 GenerateUniqueConnectionId(string aIdentifier)
         {
             UInt32 hash = HashUtils.GetStringHash(aIdentifier);
             UInt32 ticker = 0;
@@ -304,7 +304,7 @@ namespace Elravo.Reporting.AccessExport.Bundles
             Int32 count = items.Count();
             UInt32 listId = GenerateListId(aListName);
             DebugUtils.Verify(Repository.IsListPrototypeRegistered(listId) == false);
-            using (MemoryStream theListArrayStream = new MemoryStream((Int32)count * 5))
+            using (MemoryStream theListArrayStream = new MemoryStream(count * 5))
             {
                 using (BinaryWriter theListArrayBin = new BinaryWriter(theListArrayStream))
                 {
@@ -332,20 +332,20 @@ namespace Elravo.Reporting.AccessExport.Bundles
             {
                 return UInt32.MaxValue;
             }
-            UInt32 def = HashUtils.GetStringHash(aIdentifier);
+            UInt32 hash = HashUtils.GetStringHash(aIdentifier);
             UInt32 ticker = 0;
-            while (Repository.IsTextRegistered(def) == true)
+            while (Repository.IsTextRegistered(hash) == true)
             {
-                String shortText = Repository.GetText(def);
-                if (shortText == aString)
+                String registeredText = Repository.GetText(hash);
+                if (registeredText == aString)
                 {
-                    return def;
+                    return hash;
                 }
-                def = HashUtils.GetStringHash(aIdentifier + ticker);
+                hash = HashUtils.GetStringHash(aIdentifier + ticker);
                 ticker++;
             }
-            Repository.CreateText(def, aString);
-            return def;
+            Repository.CreateText(hash, aString);
+            return hash;
         }
                 
         public static UInt32 RegisterString(IModelBase aModel, String aNameExt, String aString)

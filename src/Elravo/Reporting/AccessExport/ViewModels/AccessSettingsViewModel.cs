@@ -87,7 +87,7 @@ namespace Elravo.Reporting.AccessExport.ViewModels
 			}
 		}
 
-		private void OnChoosePackageFile(object aAparameter)
+		private void OnChoosePackageFile(object aParameter)
 		{
 			var dlg = new Microsoft.Win32.OpenFileDialog { DefaultExt = ".xml", CheckPathExists = true, CheckFileExists = true, Filter = "Access Package file (*.xml)|*.xml" };
 			bool? bResult = dlg.ShowDialog();
@@ -125,9 +125,9 @@ namespace Elravo.Reporting.AccessExport.ViewModels
 				var reader = new AccessBundleReader(qmlDocument.RootNode);
 				QmlNodeList nodes = reader.ListExportablePackages();
 
-				foreach (QmlElementNode ptr in nodes)
+				foreach (QmlElementNode node in nodes)
 				{
-					PackageEntries.Add(new AccessPackageEntryViewModel(this, ptr));
+					PackageEntries.Add(new AccessPackageEntryViewModel(this, node));
 				}
 				// Export is enabled here only when an output folder is already chosen and still
 				// exists.
